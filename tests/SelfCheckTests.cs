@@ -47,7 +47,9 @@ public sealed class SelfCheckRunTests : IDisposable
     internal static X509Certificate2 WriteKeystore(string path, string dnsName, string password)
     {
         using var key = RSA.Create(2048);
-        var request = new CertificateRequest("CN=" + dnsName, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        // The organisation keeps the subject apart from a machine certificate for CN=localhost (such as
+        // ssl-cert's snakeoil), which chain building would otherwise take for the issuer.
+        var request = new CertificateRequest("CN=" + dnsName + ", O=DaltaNia Tests", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         var names = new SubjectAlternativeNameBuilder();
         names.AddDnsName(dnsName);
         request.CertificateExtensions.Add(names.Build());
