@@ -182,7 +182,7 @@ internal sealed class SelfCheck
 
         // When the network's DNS doesn't resolve the name to the loopback
         // address, the name is mapped in the local hosts file instead.
-        string action;
+        string updated;
 
         try
         {
@@ -190,14 +190,14 @@ internal sealed class SelfCheck
             // tail is written in the same encoding. A missing file counts as empty, and the entry
             // then creates it.
             var original = File.Exists(hostsFile) ? File.ReadAllText(hostsFile, Encoding.Latin1) : "";
-            action = AddHostsEntry(original, dnsName);
+            updated = AddHostsEntry(original, dnsName);
 
-            if (action != null)
+            if (updated != null)
             {
                 // AddHostsEntry returns the whole file text with the new entry at the end, so only
                 // the part past the old length is appended. This leaves every existing line
                 // untouched.
-                File.AppendAllText(hostsFile, action[original.Length..], Encoding.Latin1);
+                File.AppendAllText(hostsFile, updated[original.Length..], Encoding.Latin1);
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -208,7 +208,7 @@ internal sealed class SelfCheck
 
         // A null result here means the name was already mapped or isn't under ralsavan.com. In
         // either case the hosts file was left as it was, yet the name still fails to resolve.
-        if (action == null)
+        if (updated == null)
         {
             return new StatusCheck("DNS", false, dnsName + " does not resolve to 127.0.0.1; the network's DNS may be blocking it, and the hosts file already maps it.");
         }
