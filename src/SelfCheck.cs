@@ -297,7 +297,6 @@ internal sealed class SelfCheck
     private static async Task<(StatusCheck Check, string StatusDetails, bool Answered)> ProbeHealthAsync(string dnsName)
     {
         var uri = "https://" + dnsName + ":9790/rest/healthcheck";
-        var detail = "CWS did not answer on port 9790 at " + dnsName + " within 10 seconds.";
 
         try
         {
@@ -316,7 +315,7 @@ internal sealed class SelfCheck
         }
         catch (TaskCanceledException)
         {
-            return (new StatusCheck("CWS health", false, detail), null, false);
+            return (new StatusCheck("CWS health", false, "CWS did not answer on port 9790 at " + dnsName + " within 10 seconds."), null, false);
         }
         catch (HttpRequestException ex)
         {
